@@ -16,7 +16,7 @@ namespace SyviNix.Tests
     {
         public const string Pass = "heslo";
         public readonly string Dir = Directory.CreateTempSubdirectory("syvinix").FullName;
-        public readonly X509Certificate2 Ca, Leaf;
+        readonly X509Certificate2 ca;
         public readonly string LeafPfx, RevokedPfx, SelfPfx, NoKeyPfx;
         readonly HttpListener listener = new HttpListener();
 
@@ -32,24 +32,24 @@ namespace SyviNix.Tests
             caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             caReq.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             caReq.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caReq.PublicKey, false));
-            Ca = caReq.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            ca = caReq.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
             using (X509Store root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 root.Open(OpenFlags.ReadWrite);
-                root.Add(X509CertificateLoader.LoadCertificate(Ca.RawData));
+                root.Add(X509CertificateLoader.LoadCertificate(ca.RawData));
             }
 
-            Leaf = MakeLeaf("CN=SyviNix Signer", crlUrl);
+            X509Certificate2 leaf = MakeLeaf("CN=SyviNix Signer", crlUrl);
             X509Certificate2 revoked = MakeLeaf("CN=SyviNix Revoked", crlUrl);
             CertificateRequest selfReq = new CertificateRequest("CN=SyviNix Self", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            LeafPfx = Save("leaf.pfx", Leaf.Export(X509ContentType.Pfx, Pass));
+            LeafPfx = Save("leaf.pfx", leaf.Export(X509ContentType.Pfx, Pass));
             RevokedPfx = Save("revoked.pfx", revoked.Export(X509ContentType.Pfx, Pass));
             SelfPfx = Save("self.pfx", selfReq.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)).Export(X509ContentType.Pfx, Pass));
-            NoKeyPfx = Save("nokey.pfx", X509CertificateLoader.LoadCertificate(Leaf.RawData).Export(X509ContentType.Pfx, Pass));
+            NoKeyPfx = Save("nokey.pfx", X509CertificateLoader.LoadCertificate(leaf.RawData).Export(X509ContentType.Pfx, Pass));
 
             CertificateRevocationListBuilder crl = new CertificateRevocationListBuilder();
             crl.AddEntry(revoked);
-            byte[] crlData = crl.Build(Ca, 1, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            byte[] crlData = crl.Build(ca, 1, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             Task.Run(async () =>
@@ -70,7 +70,7 @@ namespace SyviNix.Tests
             req.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { crlUrl }));
             byte[] serial = RandomNumberGenerator.GetBytes(8);
             serial[0] &= 0x7f;
-            return req.Create(Ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(10), serial).CopyWithPrivateKey(key);
+            return req.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(10), serial).CopyWithPrivateKey(key);
         }
 
         public string Save(string name, byte[] data)
@@ -99,7 +99,7 @@ namespace SyviNix.Tests
             using (X509Store root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 root.Open(OpenFlags.ReadWrite);
-                root.Remove(Ca);
+                root.Remove(ca);
             }
             Directory.Delete(Dir, true);
         }
