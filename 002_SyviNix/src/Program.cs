@@ -21,7 +21,7 @@ namespace SyviNix
         public static X509Certificate2 GetCertTp(string tp)
         {
             try {
-                X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+                using X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection col = store.Certificates;
                 // Passing true returns only certificates that pass validity checks, so an expired
@@ -93,7 +93,7 @@ namespace SyviNix
             {
                 foreach (string arg in args)
                 {
-                    string[] arr = arg.Split('=');
+                    string[] arr = arg.Split('=', 2);
                     // Keys are matched by substring, so "fileinput=x" also sets filein, and the
                     // first matching test wins. A key with no '=' makes arr[1] throw an
                     // IndexOutOfRangeException that nothing catches.

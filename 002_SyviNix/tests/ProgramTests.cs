@@ -122,7 +122,7 @@ namespace SyviNix.Tests
         [Fact]
         public void SignsWithPfxFile()
         {
-            string filein = Input("a.txt"), fileout = filein + ".p7s";
+            string filein = Input("a=1.txt"), fileout = filein + ".p7s";
             Assert.Equal(0, f.Run("certfile=" + f.LeafPfx, "certpass=" + CertFixture.Pass, "filein=" + filein, "fileout=" + fileout));
             Assert.True(Program.VerifyFile(filein, fileout));
             File.AppendAllText(filein, "!");
