@@ -28,7 +28,7 @@ namespace SyviNix
                 // or untrusted match gives an empty collection. The copy below then throws, which
                 // is caught and turned into null.
                 X509Certificate2Collection col2 = col.Find(X509FindType.FindByThumbprint, tp, true);
-                X509Certificate cert = col2.OfType<X509Certificate2>().FirstOrDefault();
+                X509Certificate cert = col2.FirstOrDefault();
                 return new X509Certificate2(cert);
             } catch{ 
                 return null;
